@@ -65,6 +65,7 @@ namespace CameraOperation
                 MVSDK.MvApi.CameraGrabber_SetFrameListener(m_Grabber, m_FrameListener, IntPtr.Zero);
                 // Start Live  
                 MVSDK.MvApi.CameraGrabber_StartLive(m_Grabber);
+                bOpen = true;
                 return true;
             }
 
@@ -212,6 +213,7 @@ namespace CameraOperation
                 {
                     MVSDK.MvApi.CameraUnInit(m_hCamera);
                 }
+                bOpen = false;
                 return true;
             }
             catch (Exception)

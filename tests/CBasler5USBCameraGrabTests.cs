@@ -78,16 +78,6 @@ namespace CameraOperation.Tests
             }
         }
 
-        // The bitmap pixel (x, y) of the window as gray.
-        static int Shown(HWindowControl window, int x, int y)
-        {
-            using (Bitmap bmp = new Bitmap(window.Width, window.Height))
-            {
-                window.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
-                return bmp.GetPixel(x, y).R;
-            }
-        }
-
         [Fact]
         public void OneGrabShowsTheImageInTheWindow()
         {
@@ -101,14 +91,14 @@ namespace CameraOperation.Tests
                 // No part set: the image at its own scale.
                 Assert.True(cam.OneGrab(ref image, plain));
                 Cameras.AssertMono(image);
-                Assert.Equal(Cameras.MonoValue(3, 7), Shown(plain, 7, 3));
+                Assert.Equal(Cameras.MonoValue(3, 7), Cameras.Shown(plain, 7, 3));
                 Assert.True(cam.OneGrab(2000, ref image, plain, false));
-                Assert.Equal(Cameras.MonoValue(5, 11), Shown(plain, 11, 5));
+                Assert.Equal(Cameras.MonoValue(5, 11), Cameras.Shown(plain, 11, 5));
                 // SetPart to the image: it fills the 40x24 window, twice its size.
                 Assert.True(cam.OneGrab(3000, ref image, part, true));
-                Assert.Equal(Cameras.MonoValue(3, 7), Shown(part, 15, 7));
+                Assert.Equal(Cameras.MonoValue(3, 7), Cameras.Shown(part, 15, 7));
                 Assert.True(cam.OneGrab(4000, ref image, plain));
-                Assert.Equal(Cameras.MonoValue(5, 11), Shown(plain, 22, 10));
+                Assert.Equal(Cameras.MonoValue(5, 11), Cameras.Shown(plain, 22, 10));
                 Assert.Equal(4000, Cameras.Exposure(Cameras.Mono));
             }
             finally

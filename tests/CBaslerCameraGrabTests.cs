@@ -13,16 +13,6 @@ namespace CameraOperation.Tests
             Cameras.Ensure();
         }
 
-        // Red of pixel (x, y) as DrawToBitmap shows the window.
-        static int Shown(HWindowControl win, int x, int y)
-        {
-            using (Bitmap bmp = new Bitmap(win.Width, win.Height))
-            {
-                win.DrawToBitmap(bmp, new Rectangle(0, 0, win.Width, win.Height));
-                return bmp.GetPixel(x, y).R;
-            }
-        }
-
         [Fact]
         public void CountsOpensWithPacketSizeAndCloses()
         {
@@ -117,21 +107,21 @@ namespace CameraOperation.Tests
                     HObject img = null;
                     Assert.True(cam.OpenCamera(ref img, win, Cameras.Mono));
                     Cameras.AssertMono(img);
-                    Assert.Equal(Cameras.MonoValue(10, 15), Shown(win, 31, 21));
+                    Assert.Equal(Cameras.MonoValue(10, 15), Cameras.Shown(win, 31, 21));
                     // part twice the image: drawn 1:1, the rest cleared
                     HOperatorSet.SetPart(win.HalconWindow, 0, 0, 23, 39);
                     Assert.True(cam.OneGrab(500, ref img, win, false));
-                    Assert.Equal(Cameras.MonoValue(3, 7), Shown(win, 7, 3));
-                    Assert.Equal(0, Shown(win, 31, 21));
+                    Assert.Equal(Cameras.MonoValue(3, 7), Cameras.Shown(win, 7, 3));
+                    Assert.Equal(0, Cameras.Shown(win, 31, 21));
                     Assert.Equal(500, Cameras.Exposure(Cameras.Mono));
                     Assert.True(cam.OneGrab(600, ref img, win, true));
-                    Assert.Equal(Cameras.MonoValue(10, 15), Shown(win, 31, 21));
+                    Assert.Equal(Cameras.MonoValue(10, 15), Cameras.Shown(win, 31, 21));
                     HOperatorSet.SetPart(win.HalconWindow, 0, 0, 23, 39);
                     Assert.True(cam.OneGrab(700, ref img, win));
-                    Assert.Equal(Cameras.MonoValue(10, 15), Shown(win, 31, 21));
+                    Assert.Equal(Cameras.MonoValue(10, 15), Cameras.Shown(win, 31, 21));
                     HOperatorSet.SetPart(win.HalconWindow, 0, 0, 23, 39);
                     Assert.True(cam.OneGrab(ref img, win));
-                    Assert.Equal(Cameras.MonoValue(3, 7), Shown(win, 7, 3));
+                    Assert.Equal(Cameras.MonoValue(3, 7), Cameras.Shown(win, 7, 3));
                     Cameras.AssertMono(img);
                 }
                 finally

@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using CameraSimulation;
@@ -75,6 +76,16 @@ namespace CameraOperation.Tests
             Assert.Equal(ColorHeight, height.I);
             HOperatorSet.GetGrayval(image, 4, 9, out gray);
             Assert.Equal(Rgb(4, 9).Select(b => (int)b), new[] { gray[0].I, gray[1].I, gray[2].I });
+        }
+
+        // The red of pixel (x, y) of what the window shows.
+        public static int Shown(HWindowControl window, int x, int y)
+        {
+            using (Bitmap bmp = new Bitmap(window.Width, window.Height))
+            {
+                window.DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                return bmp.GetPixel(x, y).R;
+            }
         }
     }
 }

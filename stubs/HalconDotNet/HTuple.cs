@@ -31,7 +31,6 @@ namespace HalconDotNet
         public int Length { get { return Values.Length; } }
         public HTuple this[int index] { get { return new HTuple(Values[index]); } }
         public int I { get { return Convert.ToInt32(Values[0]); } }
-        public long L { get { return Convert.ToInt64(Values[0]); } }
         public double D { get { return Convert.ToDouble(Values[0]); } }
         public string S { get { return (string)Values[0]; } }
         internal IntPtr IP { get { return (IntPtr)Values[0]; } }

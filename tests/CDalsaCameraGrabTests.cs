@@ -63,6 +63,17 @@ namespace CameraOperation.Tests
         }
 
         [Fact]
+        public void OneGrab_FrameNeverArrives_GivesFalse()
+        {
+            Opened(Cameras.Mono, cam =>
+            {
+                HObject image = null;
+                cam.m_Xfer.XferNotify -= cam.xfer_XferNotify;
+                Assert.False(cam.OneGrab(1500, ref image));
+            });
+        }
+
+        [Fact]
         public void CloseCamera_ClearsStatusAndReleasesCamera()
         {
             CDalsaCameraGrab cam = new CDalsaCameraGrab();

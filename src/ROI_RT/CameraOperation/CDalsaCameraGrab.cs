@@ -228,7 +228,10 @@ namespace CameraOperation
                         {
                             System.Threading.Thread.Sleep(10);
                             DateTime dt2 = DateTime.Now;
-                            
+                            if ((dt2 - dt1).TotalMilliseconds > 1000)
+                            {
+                                return false;
+                            }
                         }
                     }
                 }

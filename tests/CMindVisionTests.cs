@@ -85,10 +85,12 @@ namespace CameraOperation.Tests
         }
 
         [Fact]
-        public void OpenCamera_UnknownName_False()
+        public void OpenCamera_UnknownOrPartName_False()
         {
             CMindVision cam = new CMindVision();
             Assert.False(cam.OpenCamera("NoSuchCamera"));
+            Assert.False(cam.OpenCamera("Mono"));
+            Assert.False(cam.OpenCamera(new string('M', 80)));
             Assert.False(cam.GetCameraOpenStatus());
         }
     }

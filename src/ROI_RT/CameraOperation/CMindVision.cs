@@ -33,7 +33,7 @@ namespace CameraOperation
                 for (int i = 0; i < m_DevInfo.Length; i++)
                 {
                     String name = "";
-                    for (int j = 0; j < CamName.Length; j++)
+                    for (int j = 0; j < m_DevInfo[i].acFriendlyName.Length && m_DevInfo[i].acFriendlyName[j] != 0; j++)
                     {
                         name = name + Convert.ToChar(m_DevInfo[i].acFriendlyName[j]);
                     }

@@ -50,6 +50,25 @@ namespace CameraOperation.Tests
             }
         }
 
+        [Fact]
+        public void CHaiKang_OpensAUsbCamera()
+        {
+            CHaiKang cam = new CHaiKang();
+            HObject image = null;
+            SimCamera.Find(Cameras.Mono).IsUsb = true;
+            try
+            {
+                Assert.True(cam.OpenCamera(Cameras.Mono));
+                Assert.True(cam.OneGrab(3500, ref image));
+                Cameras.AssertMono(image);
+            }
+            finally
+            {
+                SimCamera.Find(Cameras.Mono).IsUsb = false;
+                cam.CloseCamera();
+            }
+        }
+
         [Theory, InlineData(typeof(CHaiKang)), InlineData(typeof(CHalconGrab))]
         public void CloseCamera_ReleasesTheCamera(Type type)
         {

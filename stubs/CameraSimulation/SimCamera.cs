@@ -53,6 +53,7 @@ namespace CameraSimulation
     {
         static readonly Dictionary<string, object> s_Owners = new Dictionary<string, object>();
         static readonly Dictionary<string, double> s_Exposures = new Dictionary<string, double>();
+        static readonly HashSet<string> s_Usb = new HashSet<string>();
 
         public string Name { get; private set; }
         public string FilePath { get; private set; }
@@ -118,6 +119,13 @@ namespace CameraSimulation
         {
             get { lock (s_Exposures) { double d; return s_Exposures.TryGetValue(Name, out d) ? d : 0; } }
             set { lock (s_Exposures) { s_Exposures[Name] = value; } }
+        }
+
+        // Attached through USB rather than GigE (false until set), which tests may set.
+        public bool IsUsb
+        {
+            get { lock (s_Usb) { return s_Usb.Contains(Name); } }
+            set { lock (s_Usb) { if (value) s_Usb.Add(Name); else s_Usb.Remove(Name); } }
         }
 
         public SimFrame Grab()

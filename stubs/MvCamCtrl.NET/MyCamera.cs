@@ -1,5 +1,5 @@
 // Stand-in for Hikvision's MvCamCtrl.NET (MVS SDK), running on the simulated cameras (stubs/CameraSimulation):
-// each one is listed as a GigE device whose user-defined name is the camera's name.
+// each one is listed as a GigE or USB3 device whose user-defined name is the camera's name.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -17,9 +17,10 @@ namespace MvCamCtrl.NET
         const int MV_E_BUFOVER = -3;
         const int MV_E_ACCESS_DENIED = -4;
         const int NAME_SIZE = 64;
+        const int MV_MAX_DEVICE_NUM = 256;
 
-        // The device information of the last enumeration, freed by the next one.
-        static IntPtr[] s_DeviceInfos = new IntPtr[0];
+        // The device information of the last enumeration, freed by the next one; zero past the devices found.
+        static IntPtr[] s_DeviceInfos = new IntPtr[MV_MAX_DEVICE_NUM];
 
         SimCamera m_Camera;
         bool m_bOpen;
@@ -41,6 +42,7 @@ namespace MvCamCtrl.NET
         [StructLayout(LayoutKind.Sequential)]
         public struct MV_CC_DEVICE_INFO
         {
+            public uint nTLayerType;
             public SPECIAL_INFO SpecialInfo;
 
             [StructLayout(LayoutKind.Sequential)]
@@ -48,11 +50,20 @@ namespace MvCamCtrl.NET
             {
                 [MarshalAs(UnmanagedType.ByValArray, SizeConst = NAME_SIZE)]
                 public byte[] stGigEInfo;
+                [MarshalAs(UnmanagedType.ByValArray, SizeConst = NAME_SIZE)]
+                public byte[] stUsb3VInfo;
             }
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
         public struct MV_GIGE_DEVICE_INFO
+        {
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = NAME_SIZE)]
+            public string chUserDefinedName;
+        }
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
+        public struct MV_USB3_DEVICE_INFO
         {
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = NAME_SIZE)]
             public string chUserDefinedName;
@@ -77,22 +88,29 @@ namespace MvCamCtrl.NET
             {
                 Marshal.FreeHGlobal(p);
             }
-            List<SimCamera> cameras = SimCamera.All();
-            s_DeviceInfos = new IntPtr[cameras.Count];
+            List<SimCamera> cameras = SimCamera.All().FindAll(c => (nTLayerType & LayerType(c)) != 0);
+            s_DeviceInfos = new IntPtr[MV_MAX_DEVICE_NUM];
             for (int i = 0; i < cameras.Count; i++)
             {
-                // The GigE information as bytes first, then the device information holding them.
+                // The transport layer's information as bytes first, then the device information holding them:
+                // a GigE device fills stGigEInfo, a USB3 device stUsb3VInfo, and the other stays zero.
                 IntPtr p = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(MV_CC_DEVICE_INFO)));
                 Marshal.StructureToPtr(new MV_GIGE_DEVICE_INFO { chUserDefinedName = cameras[i].Name }, p, false);
-                MV_CC_DEVICE_INFO device = new MV_CC_DEVICE_INFO();
+                MV_CC_DEVICE_INFO device = new MV_CC_DEVICE_INFO { nTLayerType = LayerType(cameras[i]) };
                 device.SpecialInfo.stGigEInfo = new byte[NAME_SIZE];
-                Marshal.Copy(p, device.SpecialInfo.stGigEInfo, 0, NAME_SIZE);
+                device.SpecialInfo.stUsb3VInfo = new byte[NAME_SIZE];
+                Marshal.Copy(p, device.nTLayerType == MV_USB_DEVICE ? device.SpecialInfo.stUsb3VInfo : device.SpecialInfo.stGigEInfo, 0, NAME_SIZE);
                 Marshal.StructureToPtr(device, p, false);
                 s_DeviceInfos[i] = p;
             }
             stDevList.nDeviceNum = (uint)cameras.Count;
             stDevList.pDeviceInfo = s_DeviceInfos;
             return MV_OK;
+        }
+
+        static uint LayerType(SimCamera camera)
+        {
+            return camera.IsUsb ? MV_USB_DEVICE : MV_GIGE_DEVICE;
         }
 
         public static object ByteToStruct(byte[] bytes, Type type)
@@ -111,8 +129,10 @@ namespace MvCamCtrl.NET
 
         public int MV_CC_CreateDevice_NET(ref MV_CC_DEVICE_INFO stDevInfo)
         {
-            MV_GIGE_DEVICE_INFO gige = (MV_GIGE_DEVICE_INFO)ByteToStruct(stDevInfo.SpecialInfo.stGigEInfo, typeof(MV_GIGE_DEVICE_INFO));
-            m_Camera = SimCamera.Find(gige.chUserDefinedName);
+            string name = stDevInfo.nTLayerType == MV_USB_DEVICE
+                ? ((MV_USB3_DEVICE_INFO)ByteToStruct(stDevInfo.SpecialInfo.stUsb3VInfo, typeof(MV_USB3_DEVICE_INFO))).chUserDefinedName
+                : ((MV_GIGE_DEVICE_INFO)ByteToStruct(stDevInfo.SpecialInfo.stGigEInfo, typeof(MV_GIGE_DEVICE_INFO))).chUserDefinedName;
+            m_Camera = SimCamera.Find(name);
             return m_Camera != null ? MV_OK : MV_E_PARAMETER;
         }
 

@@ -56,7 +56,7 @@ namespace CameraOperation
 
                 //ch:选择相机
                 //en:Select device
-                for (int i = 0; i < m_stDeviceList.pDeviceInfo.Count(); i++)
+                for (int i = 0; i < m_stDeviceList.nDeviceNum; i++)
                 {
 
 
@@ -68,7 +68,8 @@ namespace CameraOperation
 
                     MyCamera.MV_GIGE_DEVICE_INFO gigeInfo = (MyCamera.MV_GIGE_DEVICE_INFO)MyCamera.ByteToStruct(device.SpecialInfo.stGigEInfo, typeof(MyCamera.MV_GIGE_DEVICE_INFO));
 
-                    string chUserDefNameSt = gigeInfo.chUserDefinedName;
+                    MyCamera.MV_USB3_DEVICE_INFO usbInfo = (MyCamera.MV_USB3_DEVICE_INFO)MyCamera.ByteToStruct(device.SpecialInfo.stUsb3VInfo, typeof(MyCamera.MV_USB3_DEVICE_INFO));
+                    string chUserDefNameSt = device.nTLayerType == MyCamera.MV_USB_DEVICE ? usbInfo.chUserDefinedName : gigeInfo.chUserDefinedName;
 
 
                     if (chUserDefNameSt.Contains(camName))

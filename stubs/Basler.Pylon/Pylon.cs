@@ -1,4 +1,4 @@
-// Stand-in for Basler's pylon .NET API (Basler.Pylon), running on the simulated cameras: each is a GigE
+// Stand-in for Basler's pylon .NET API (Basler.Pylon), running on the simulated cameras: each is a GigE or USB
 // camera whose friendly name and serial number are its name; it delivers Mono8 (.pgm) or RGB8packed (.ppm).
 using System;
 using System.Collections.Generic;
@@ -37,7 +37,7 @@ namespace Basler.Pylon
     {
         public static List<ICameraInfo> Enumerate()
         {
-            return Enumerate(DeviceType.GigE);
+            return SimCamera.All().Select(c => (ICameraInfo)new CameraInfo { Device = c }).ToList();
         }
 
         public static List<ICameraInfo> Enumerate(string deviceType)
@@ -45,7 +45,7 @@ namespace Basler.Pylon
             List<ICameraInfo> found = new List<ICameraInfo>();
             if (deviceType == DeviceType.GigE)
             {
-                found.AddRange(SimCamera.All().Select(c => new CameraInfo { Device = c }));
+                found.AddRange(SimCamera.All().Where(c => !c.IsUsb).Select(c => new CameraInfo { Device = c }));
             }
             return found;
         }
@@ -66,6 +66,11 @@ namespace Basler.Pylon
         public ParameterCollection Parameters { get; private set; }
         public StreamGrabber StreamGrabber { get; private set; }
         internal bool IsOpen { get; private set; }
+
+        internal bool IsUsb
+        {
+            get { return m_Device.IsUsb; }
+        }
 
         public void Open()
         {
@@ -108,11 +113,14 @@ namespace Basler.Pylon
         }
     }
 
-    // The simulated cameras have the float parameters ExposureTime and ExposureTimeAbs, both their exposure time.
+    // A GigE camera has the float parameter ExposureTimeAbs, a USB camera ExposureTime: its exposure time.
     public class FloatName
     {
-        internal FloatName()
+        internal readonly string Name;
+
+        internal FloatName(string name)
         {
+            Name = name;
         }
     }
 
@@ -123,8 +131,8 @@ namespace Basler.Pylon
         public static readonly AutoName ExposureAuto = new AutoName("ExposureAuto");
         public static readonly TriggerSourceName TriggerSource = new TriggerSourceName();
         public static readonly TriggerModeName TriggerMode = new TriggerModeName();
-        public static readonly FloatName ExposureTime = new FloatName();
-        public static readonly FloatName ExposureTimeAbs = new FloatName();
+        public static readonly FloatName ExposureTime = new FloatName("ExposureTime");
+        public static readonly FloatName ExposureTimeAbs = new FloatName("ExposureTimeAbs");
 
         public class AutoName : EnumName
         {
@@ -170,12 +178,12 @@ namespace Basler.Pylon
 
         public FloatParameter this[FloatName name]
         {
-            get { return new FloatParameter(m_Camera); }
+            get { return new FloatParameter(m_Camera, name); }
         }
 
         public bool Contains(FloatName name)
         {
-            return true;
+            return name == (m_Camera.IsUsb ? PLCamera.ExposureTime : PLCamera.ExposureTimeAbs);
         }
     }
 
@@ -205,20 +213,31 @@ namespace Basler.Pylon
     public class FloatParameter
     {
         readonly Camera m_Camera;
+        readonly FloatName m_Name;
 
-        internal FloatParameter(Camera camera)
+        internal FloatParameter(Camera camera, FloatName name)
         {
             m_Camera = camera;
+            m_Name = name;
         }
 
         public void SetValue(double value)
         {
-            m_Camera.Device().Exposure = value;
+            Device().Exposure = value;
         }
 
         public double GetValue()
         {
-            return m_Camera.Device().Exposure;
+            return Device().Exposure;
+        }
+
+        SimCamera Device()
+        {
+            if (!m_Camera.Parameters.Contains(m_Name))
+            {
+                throw new InvalidOperationException("pylon: the camera has no parameter " + m_Name.Name);
+            }
+            return m_Camera.Device();
         }
     }
 

@@ -207,7 +207,7 @@ namespace CameraOperation
             {
                 Stopwatch watch = new Stopwatch();
                 watch.Start();
-                double d_Exposure = myCamera.Parameters[PLCamera.ExposureTime].GetValue();
+                double d_Exposure = myCamera.Parameters[myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs) ? PLCamera.ExposureTimeAbs : PLCamera.ExposureTime].GetValue();
                 if (myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs))
                 {
                     myCamera.Parameters[PLCamera.ExposureTimeAbs].SetValue(d_ExposureTime);
@@ -216,7 +216,7 @@ namespace CameraOperation
                 {
                     myCamera.Parameters[PLCamera.ExposureTime].SetValue(d_ExposureTime);
                 }
-                d_Exposure = myCamera.Parameters[PLCamera.ExposureTime].GetValue();
+                d_Exposure = myCamera.Parameters[myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs) ? PLCamera.ExposureTimeAbs : PLCamera.ExposureTime].GetValue();
 
                 if (watch.ElapsedMilliseconds < 20000)
                 {

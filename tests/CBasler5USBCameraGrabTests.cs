@@ -1,4 +1,5 @@
 using System.Drawing;
+using CameraSimulation;
 using HalconDotNet;
 using Xunit;
 
@@ -75,6 +76,34 @@ namespace CameraOperation.Tests
             finally
             {
                 cam.CloseCamera();
+            }
+        }
+
+        [Fact]
+        public void OneGrabSetsTheExposureOfAUsbCamera()
+        {
+            CBasler5USBCameraGrab cam = new CBasler5USBCameraGrab();
+            HObject image = null;
+            string error;
+            HWindowControl window = new HWindowControl { Size = new Size(40, 24) };
+            SimCamera.Find(Cameras.Mono).IsUsb = true;
+            try
+            {
+                Assert.True(cam.OpenCamera(Cameras.Mono));
+                Assert.True(cam.OneGrab(1100, ref image, out error));
+                Assert.Equal(1100, Cameras.Exposure(Cameras.Mono));
+                Assert.True(cam.OneGrab(1200, ref image, true));
+                Cameras.AssertMono(image, true);
+                Assert.True(cam.OneGrab(1300, ref image, false, out error));
+                Assert.True(cam.OneGrab(1400, ref image, window));
+                Assert.True(cam.OneGrab(1500, ref image, window, true));
+                Assert.Equal(1500, Cameras.Exposure(Cameras.Mono));
+            }
+            finally
+            {
+                SimCamera.Find(Cameras.Mono).IsUsb = false;
+                cam.CloseCamera();
+                window.Dispose();
             }
         }
 

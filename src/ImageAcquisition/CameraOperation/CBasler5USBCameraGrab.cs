@@ -251,7 +251,7 @@ namespace CameraOperation
             if (bOpen == false) return false;
             try
             {
-                myCamera.Parameters[PLCamera.ExposureTimeAbs].SetValue(d_ExposureTime);
+                myCamera.Parameters[myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs) ? PLCamera.ExposureTimeAbs : PLCamera.ExposureTime].SetValue(d_ExposureTime);
                 IGrabResult grabResult = myCamera.StreamGrabber.GrabOne(5000);
                 if (grabResult.GrabSucceeded)
                 {
@@ -287,7 +287,7 @@ namespace CameraOperation
             HalconDotNet.HOperatorSet.GenEmptyObj(out ho_Image);
             try
             {
-                myCamera.Parameters[PLCamera.ExposureTimeAbs].SetValue(d_ExposureTime);
+                myCamera.Parameters[myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs) ? PLCamera.ExposureTimeAbs : PLCamera.ExposureTime].SetValue(d_ExposureTime);
                 IGrabResult grabResult = myCamera.StreamGrabber.GrabOne(5000);
                 if (grabResult.GrabSucceeded)
                 {
@@ -332,7 +332,7 @@ namespace CameraOperation
             HalconDotNet.HOperatorSet.GenEmptyObj(out ho_Image);
             try
             {
-                myCamera.Parameters[PLCamera.ExposureTimeAbs].SetValue(d_ExposureTime);
+                myCamera.Parameters[myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs) ? PLCamera.ExposureTimeAbs : PLCamera.ExposureTime].SetValue(d_ExposureTime);
                 IGrabResult grabResult = myCamera.StreamGrabber.GrabOne(5000);
                 if (grabResult.GrabSucceeded)
                 {
@@ -374,7 +374,7 @@ namespace CameraOperation
             if (bOpen == false) return false;
             try
             {
-                myCamera.Parameters[PLCamera.ExposureTimeAbs].SetValue(d_ExposureTime);
+                myCamera.Parameters[myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs) ? PLCamera.ExposureTimeAbs : PLCamera.ExposureTime].SetValue(d_ExposureTime);
                 IGrabResult grabResult = myCamera.StreamGrabber.GrabOne(5000);
                 if (grabResult.GrabSucceeded)
                 {
@@ -414,7 +414,7 @@ namespace CameraOperation
             if (bOpen == false) return false;
             try
             {
-                myCamera.Parameters[PLCamera.ExposureTimeAbs].SetValue(d_ExposureTime);
+                myCamera.Parameters[myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs) ? PLCamera.ExposureTimeAbs : PLCamera.ExposureTime].SetValue(d_ExposureTime);
                 IGrabResult grabResult = myCamera.StreamGrabber.GrabOne(5000);
                 if (grabResult.GrabSucceeded)
                 {

@@ -38,8 +38,9 @@ namespace CameraOperation.Tests
                 Assert.Equal(new[] { v, v, v }, new[] { rgb[0].I, rgb[1].I, rgb[2].I });
                 // OpenColorCam: the serial number; an RGB8packed frame as it is.
                 Assert.True(color.OpenColorCam(Cameras.Color));
-                Assert.True(color.ColorCamOneCrab(1000, ref image, out error));
+                Assert.True(color.ColorCamOneCrab(1700, ref image, out error));
                 Assert.Equal("", error);
+                Assert.Equal(1700, Cameras.Exposure(Cameras.Color));
                 Cameras.AssertColor(image);
             }
             finally

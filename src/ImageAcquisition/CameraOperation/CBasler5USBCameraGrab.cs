@@ -121,6 +121,7 @@ namespace CameraOperation
             }
             try
             {
+                myCamera.Parameters[myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs) ? PLCamera.ExposureTimeAbs : PLCamera.ExposureTime].SetValue(d_ExposureTime);
                 IGrabResult grabResult = myCamera.StreamGrabber.GrabOne(5000);
                 if (grabResult.GrabSucceeded)
                 {

@@ -329,7 +329,7 @@ namespace CameraOperation
                     if (!m_AcqDevice.Create())
                     {
                         DestroyObjects();
-
+                        return false;
                     }
                 }
                 if (m_Buffers != null && !m_Buffers.Initialized)
@@ -337,6 +337,7 @@ namespace CameraOperation
                     if (!m_Buffers.Create())
                     {
                         DestroyObjects();
+                        return false;
                     }
                     m_Buffers.Clear();
                 }
@@ -346,6 +347,7 @@ namespace CameraOperation
                     if (m_Xfer.Pairs[0].Cycle != SapXferPair.CycleMode.SynchronousContinuous)
                     {
                         DestroyObjects();
+                        return false;
                     }
                 }
                 if (m_Xfer != null && !m_Xfer.Initialized)
@@ -354,6 +356,7 @@ namespace CameraOperation
                     {
 
                         DestroyObjects();
+                        return false;
                     }
                 }
                 return true;

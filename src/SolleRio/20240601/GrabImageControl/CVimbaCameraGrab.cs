@@ -97,17 +97,17 @@ namespace CameraOperation
 
                 HObject image = null;
  
-                if (ImageGrabbed != null)
-                {
-                    ImageGrabbed(image);
-                }
-
                 HOperatorSet.GenEmptyObj(out image);
 
                 IntPtr b = Marshal.AllocHGlobal(frame.Buffer.Length);
                 Marshal.Copy(frame.Buffer, 0, b, frame.Buffer.Length);
                 HOperatorSet.GenImage1(out image, "byte", frame.Width, frame.Height, b);
                 Marshal.FreeHGlobal(b);
+
+                if (ImageGrabbed != null)
+                {
+                    ImageGrabbed(image);
+                }
                 if(IsSingleGrab == true)
                 {
                     HOperatorSet.CopyObj(image, out ho_image, 1, -1);

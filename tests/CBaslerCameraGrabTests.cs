@@ -132,6 +132,31 @@ namespace CameraOperation.Tests
         }
 
         [Fact]
+        public void GrabsFreeTheirFrameBuffers()
+        {
+            CBaslerCameraGrab mono = new CBaslerCameraGrab(), color = new CBaslerCameraGrab();
+            HObject img = null;
+            int live = PylonC.NET.PylonBuffer<byte>.Live;
+            using (HWindowControl win = new HWindowControl { Size = new Size(40, 24) })
+            {
+                try
+                {
+                    Assert.True(mono.OpenCamera(Cameras.Mono));
+                    Assert.True(color.OpenCamera(Cameras.Color));
+                    Assert.True(mono.OneGrab(ref img, win));
+                    Assert.True(mono.OneGrab(100, ref img, win));
+                    Assert.True(mono.OneGrab(100, ref img, win, false));
+                    Assert.Equal(live, PylonC.NET.PylonBuffer<byte>.Live);
+                }
+                finally
+                {
+                    mono.CloseCamera();
+                    color.CloseCamera();
+                }
+            }
+        }
+
+        [Fact]
         public void UnknownNameGivesFalse()
         {
             CBaslerCameraGrab cam = new CBaslerCameraGrab();

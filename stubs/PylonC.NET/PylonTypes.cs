@@ -76,11 +76,15 @@ namespace PylonC.NET
 
         public IntPtr Pointer { get; private set; }
 
+        // The buffers allocated and not yet disposed, which tests may read.
+        public static int Live { get; private set; }
+
         internal PylonBuffer(byte[] data)
         {
             Size = data.Length;
             Pointer = Marshal.AllocHGlobal(Size);
             Marshal.Copy(data, 0, Pointer, Size);
+            Live++;
         }
 
         internal byte[] Bytes()
@@ -96,6 +100,7 @@ namespace PylonC.NET
             {
                 Marshal.FreeHGlobal(Pointer);
                 Pointer = IntPtr.Zero;
+                Live--;
             }
         }
     }

@@ -343,6 +343,7 @@ namespace CameraOperation
                     HOperatorSet.GenEmptyObj(out m_Image);
                     m_Image.Dispose();
                     HOperatorSet.GenImage1(out m_Image, "byte", (int)grabResult.SizeX, (int)grabResult.SizeY, pBufferTmp.Pointer);
+                    pBufferTmp.Dispose();
 
                     HOperatorSet.DispObj(m_Image, hwd_Window.HalconWindow);
 
@@ -543,6 +544,7 @@ namespace CameraOperation
                     m_Image.Dispose();
 
                     HOperatorSet.GenImage1(out m_Image, "byte", (int)grabResult.SizeX, (int)grabResult.SizeY, pBufferTmp.Pointer);
+                    pBufferTmp.Dispose();
                     HTuple h, w;
                     HOperatorSet.GetImageSize(m_Image, out w, out h);
 
@@ -583,6 +585,7 @@ namespace CameraOperation
 
                     m_Image.Dispose();
                     HOperatorSet.GenImage1(out m_Image, "byte", (int)grabResult.SizeX, (int)grabResult.SizeY, pBufferTmp.Pointer);
+                    pBufferTmp.Dispose();
                     if (b_SetPart)
                     {
                         HTuple h, w;

@@ -136,6 +136,7 @@ namespace CameraOperation.Tests
         {
             CBaslerCameraGrab mono = new CBaslerCameraGrab(), color = new CBaslerCameraGrab();
             HObject img = null;
+            string error;
             int live = PylonC.NET.PylonBuffer<byte>.Live;
             using (HWindowControl win = new HWindowControl { Size = new Size(40, 24) })
             {
@@ -146,6 +147,9 @@ namespace CameraOperation.Tests
                     Assert.True(mono.OneGrab(ref img, win));
                     Assert.True(mono.OneGrab(100, ref img, win));
                     Assert.True(mono.OneGrab(100, ref img, win, false));
+                    Assert.True(mono.OneGrab(100, ref img));
+                    Assert.True(mono.OneGrab(100, ref img, out error));
+                    Assert.True(color.OneGrab(100, ref img));
                     Assert.Equal(live, PylonC.NET.PylonBuffer<byte>.Live);
                 }
                 finally

@@ -392,9 +392,11 @@ namespace CameraOperation
                         m_Image.Dispose();
                         HOperatorSet.GenImageInterleaved(out m_Image, pBufferOut.Pointer, "rgb",
                                                    (int)grabResult.SizeX, (int)grabResult.SizeY, 0, "byte", 0, 0, 0, 0, 8, 0);
+                        pBufferOut.Dispose();
 
                         PylonC.NET.Pylon.ImageFormatConverterDestroy(hConvert);
                     }
+                    pBufferGrabed.Dispose();
                     return m_Image != null ? m_Image.IsInitialized() : false;
                 }
                 return false;
@@ -425,6 +427,7 @@ namespace CameraOperation
                     HOperatorSet.GenEmptyObj(out m_Image);
                     m_Image.Dispose();
                     HOperatorSet.GenImage1(out m_Image, "byte", (int)grabResult.SizeX, (int)grabResult.SizeY, pBufferTmp.Pointer);
+                    pBufferTmp.Dispose();
 
                     return m_Image != null ? m_Image.IsInitialized() : false;
                 }

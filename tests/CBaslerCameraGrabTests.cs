@@ -150,6 +150,7 @@ namespace CameraOperation.Tests
                     Assert.True(mono.OneGrab(100, ref img));
                     Assert.True(mono.OneGrab(100, ref img, out error));
                     Assert.True(color.OneGrab(100, ref img));
+                    Assert.True(color.ColorCamOneCrab(100, ref img, out error));
                     Assert.Equal(live, PylonC.NET.PylonBuffer<byte>.Live);
                 }
                 finally

@@ -307,6 +307,8 @@ namespace CameraOperation
                     m_Image.Dispose();
                     HOperatorSet.GenImageInterleaved(out m_Image, pBufferOut.Pointer, "rgb",
                                                (int)grabResult.SizeX, (int)grabResult.SizeY, 0, "byte", 0, 0, 0, 0, 8, 0);
+                    pBufferGrabed.Dispose();
+                    pBufferOut.Dispose();
                     PylonC.NET.Pylon.ImageFormatConverterDestroy(hConvert);
 
                      return m_Image != null ? m_Image.IsInitialized() : false;

@@ -149,6 +149,8 @@ namespace CameraOperation.Tests
                     Assert.True(mono.OneGrab(100, ref img, win, false));
                     Assert.True(mono.OneGrab(100, ref img));
                     Assert.True(mono.OneGrab(100, ref img, out error));
+                    Assert.True(mono.OneGrab(100, ref img, true));
+                    Assert.True(mono.OneGrab(100, ref img, false, out error));
                     Assert.True(color.OneGrab(100, ref img));
                     Assert.True(color.ColorCamOneCrab(100, ref img, out error));
                     Assert.Equal(live, PylonC.NET.PylonBuffer<byte>.Live);

@@ -474,6 +474,8 @@ namespace CameraOperation
                         ho_Image.Dispose();
                         HOperatorSet.GenImage1(out ho_Image, "byte", (int)grabResult.SizeX, (int)grabResult.SizeY, pBufferTmp.Pointer);
                     }
+                    hobj.Dispose();
+                    pBufferTmp.Dispose();
                     return ho_Image != null ? ho_Image.IsInitialized() : false;
                 }
                 return false;
@@ -516,6 +518,8 @@ namespace CameraOperation
                         ho_Image.Dispose();
                         HOperatorSet.GenImage1(out ho_Image, "byte", (int)grabResult.SizeX, (int)grabResult.SizeY, pBufferTmp.Pointer);
                     }
+                    hobj.Dispose();
+                    pBufferTmp.Dispose();
                     return ho_Image != null ? ho_Image.IsInitialized() : false;
                 }
                 return false;

@@ -15,6 +15,11 @@ namespace CameraOperation
         {
             return bOpen;
         }
+        // The exposure parameter the camera has: ExposureTimeAbs on older GigE cameras, else ExposureTime.
+        private FloatName ExposureParameter
+        {
+            get { return myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs) ? PLCamera.ExposureTimeAbs : PLCamera.ExposureTime; }
+        }
         public uint GetCameraNum()
         {
             uint number = (uint)CameraFinder.Enumerate(DeviceType.GigE).Count;
@@ -121,7 +126,7 @@ namespace CameraOperation
             }
             try
             {
-                myCamera.Parameters[myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs) ? PLCamera.ExposureTimeAbs : PLCamera.ExposureTime].SetValue(d_ExposureTime);
+                myCamera.Parameters[ExposureParameter].SetValue(d_ExposureTime);
                 IGrabResult grabResult = myCamera.StreamGrabber.GrabOne(5000);
                 if (grabResult.GrabSucceeded)
                 {
@@ -208,7 +213,7 @@ namespace CameraOperation
             {
                 Stopwatch watch = new Stopwatch();
                 watch.Start();
-                double d_Exposure = myCamera.Parameters[myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs) ? PLCamera.ExposureTimeAbs : PLCamera.ExposureTime].GetValue();
+                double d_Exposure = myCamera.Parameters[ExposureParameter].GetValue();
                 if (myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs))
                 {
                     myCamera.Parameters[PLCamera.ExposureTimeAbs].SetValue(d_ExposureTime);
@@ -217,7 +222,7 @@ namespace CameraOperation
                 {
                     myCamera.Parameters[PLCamera.ExposureTime].SetValue(d_ExposureTime);
                 }
-                d_Exposure = myCamera.Parameters[myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs) ? PLCamera.ExposureTimeAbs : PLCamera.ExposureTime].GetValue();
+                d_Exposure = myCamera.Parameters[ExposureParameter].GetValue();
 
                 if (watch.ElapsedMilliseconds < 20000)
                 {
@@ -252,7 +257,7 @@ namespace CameraOperation
             if (bOpen == false) return false;
             try
             {
-                myCamera.Parameters[myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs) ? PLCamera.ExposureTimeAbs : PLCamera.ExposureTime].SetValue(d_ExposureTime);
+                myCamera.Parameters[ExposureParameter].SetValue(d_ExposureTime);
                 IGrabResult grabResult = myCamera.StreamGrabber.GrabOne(5000);
                 if (grabResult.GrabSucceeded)
                 {
@@ -288,7 +293,7 @@ namespace CameraOperation
             HalconDotNet.HOperatorSet.GenEmptyObj(out ho_Image);
             try
             {
-                myCamera.Parameters[myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs) ? PLCamera.ExposureTimeAbs : PLCamera.ExposureTime].SetValue(d_ExposureTime);
+                myCamera.Parameters[ExposureParameter].SetValue(d_ExposureTime);
                 IGrabResult grabResult = myCamera.StreamGrabber.GrabOne(5000);
                 if (grabResult.GrabSucceeded)
                 {
@@ -333,7 +338,7 @@ namespace CameraOperation
             HalconDotNet.HOperatorSet.GenEmptyObj(out ho_Image);
             try
             {
-                myCamera.Parameters[myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs) ? PLCamera.ExposureTimeAbs : PLCamera.ExposureTime].SetValue(d_ExposureTime);
+                myCamera.Parameters[ExposureParameter].SetValue(d_ExposureTime);
                 IGrabResult grabResult = myCamera.StreamGrabber.GrabOne(5000);
                 if (grabResult.GrabSucceeded)
                 {
@@ -375,7 +380,7 @@ namespace CameraOperation
             if (bOpen == false) return false;
             try
             {
-                myCamera.Parameters[myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs) ? PLCamera.ExposureTimeAbs : PLCamera.ExposureTime].SetValue(d_ExposureTime);
+                myCamera.Parameters[ExposureParameter].SetValue(d_ExposureTime);
                 IGrabResult grabResult = myCamera.StreamGrabber.GrabOne(5000);
                 if (grabResult.GrabSucceeded)
                 {
@@ -415,7 +420,7 @@ namespace CameraOperation
             if (bOpen == false) return false;
             try
             {
-                myCamera.Parameters[myCamera.Parameters.Contains(PLCamera.ExposureTimeAbs) ? PLCamera.ExposureTimeAbs : PLCamera.ExposureTime].SetValue(d_ExposureTime);
+                myCamera.Parameters[ExposureParameter].SetValue(d_ExposureTime);
                 IGrabResult grabResult = myCamera.StreamGrabber.GrabOne(5000);
                 if (grabResult.GrabSucceeded)
                 {

@@ -246,7 +246,7 @@ namespace CameraOperation
             }
         }
 
-        public bool OneGrab(double d_ExposureTime, ref HObject ho_Image,bool b_Ration)
+        public bool OneGrab(double d_ExposureTime, ref HObject ho_Image,bool b_Rotate)
         {
             HOperatorSet.GenEmptyObj(out ho_Image);
             try
@@ -264,7 +264,7 @@ namespace CameraOperation
                             HOperatorSet.CopyImage(this.hoImage, out ho_Image);
                             this.hoImage.Dispose();
                             GC.Collect();
-                            if (b_Ration)
+                            if (b_Rotate)
                             {
                                 HOperatorSet.RotateImage(ho_Image, out ho_Image, 180, "constant");
                             }

@@ -14,7 +14,7 @@ namespace CameraOperation
     {
         public bool bOpen = false;
 
-        string CameraName = "";
+        string CameraID = "";
         private bool IsSingleGrab = false;
         public bool IsLive = false;
         public bool IsConnect = false;
@@ -28,7 +28,7 @@ namespace CameraOperation
         }
 
         public event Action<HObject> ImageGrabbed;
-        public bool OpenCamera(string CameraID)
+        public bool OpenCamera(string CameraName)
         {
             bool status = false;
             try
@@ -37,11 +37,11 @@ namespace CameraOperation
 
                 m_VimbaHelper.Startup();
               
-                if (CameraID == null)//没有相机
+                if (CameraName == null)//没有相机
                 {
                     status = false;
                     IsConnect = status;
-                    CameraName = "";
+                    CameraID = "";
                     return status;
                 }
                 List<Camera> m_CameraCollection = new List<Camera>(m_VimbaHelper.CameraList);
@@ -53,11 +53,11 @@ namespace CameraOperation
                 foreach (var item in m_CameraCollection)
                 {
                     VmbAccessModeType rtnAccessMode = item.PermittedAccess;
-                    if (CameraID == item.Name)//比较名称
+                    if (CameraName == item.Name)//比较名称
                     {
                         status = true;
-                        CameraName = item.Id;              
-                        m_VimbaHelper.m_Camera = m_VimbaHelper.m_Vimba.OpenCameraByID(CameraName, VmbAccessModeType.VmbAccessModeFull); /*  以完整权限访问打开相机： 可读取和写入相机的属性。其他应用程序不能通过此相机访问相机参数   */
+                        CameraID = item.Id;              
+                        m_VimbaHelper.m_Camera = m_VimbaHelper.m_Vimba.OpenCameraByID(CameraID, VmbAccessModeType.VmbAccessModeFull); /*  以完整权限访问打开相机： 可读取和写入相机的属性。其他应用程序不能通过此相机访问相机参数   */
                         if (m_VimbaHelper.m_Camera == null)
                         {
                             throw new NullReferenceException("No camera retrieved.");
@@ -71,7 +71,7 @@ namespace CameraOperation
                 string strerror = "";
                 strerror = ex.Message;
                 status = false;
-                CameraName = "";
+                CameraID = "";
             }
             finally
             {
@@ -208,7 +208,7 @@ namespace CameraOperation
                 {
                     return false;
                 }
-                CameraName = null;
+                CameraID = null;
                
                 IsConnect = false;
                 IsLive = false;

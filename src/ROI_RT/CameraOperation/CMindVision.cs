@@ -113,8 +113,7 @@ namespace CameraOperation
         {
             using (ManualResetEventSlim mEvent = new ManualResetEventSlim())
             {
-                int itest = (int)d_ExposureTime;
-                MVSDK.MvApi.CameraSetExposureTime(m_hCamera, itest);
+                MVSDK.MvApi.CameraSetExposureTime(m_hCamera, (int)d_ExposureTime);
                 MVSDK.MvApi.CameraSetTriggerMode(m_hCamera, 1);
                 MVSDK.MvApi.CameraSoftTrigger(m_hCamera);
                 Action mAction = () => { mEvent.Set(); };
@@ -141,8 +140,7 @@ namespace CameraOperation
             {
                 using (ManualResetEventSlim mEvent = new ManualResetEventSlim())
                 {
-                    int itest = (int)d_ExposureTime;
-                    MVSDK.MvApi.CameraSetExposureTime(m_hCamera, itest);
+                    MVSDK.MvApi.CameraSetExposureTime(m_hCamera, (int)d_ExposureTime);
                     MVSDK.MvApi.CameraSetTriggerMode(m_hCamera, 1);
                     MVSDK.MvApi.CameraSoftTrigger(m_hCamera);
                     Action mAction = () => { mEvent.Set(); };
@@ -173,8 +171,7 @@ namespace CameraOperation
         {
             using (ManualResetEventSlim mEvent = new ManualResetEventSlim())
             {
-                int itest = (int)d_ExposureTime;
-                MVSDK.MvApi.CameraSetExposureTime(m_hCamera, itest);
+                MVSDK.MvApi.CameraSetExposureTime(m_hCamera, (int)d_ExposureTime);
                 MVSDK.MvApi.CameraSetTriggerMode(m_hCamera, 1);
                 MVSDK.MvApi.CameraSoftTrigger(m_hCamera);
                 Action mAction = () => { mEvent.Set(); };

@@ -30,8 +30,7 @@ namespace CameraOperation
         }
         public uint GetCameraNum()
         {
-            uint devicesCnt = PylonC.NET.Pylon.EnumerateDevices();
-            return devicesCnt; 
+            return PylonC.NET.Pylon.EnumerateDevices();
         }
         public bool OpenCamera(string str_CamName,uint i_GevSCPSPacketSize)
         {

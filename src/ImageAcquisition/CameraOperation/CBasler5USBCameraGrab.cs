@@ -22,8 +22,7 @@ namespace CameraOperation
         }
         public uint GetCameraNum()
         {
-            uint number = (uint)CameraFinder.Enumerate(DeviceType.GigE).Count;
-            return number;
+            return (uint)CameraFinder.Enumerate(DeviceType.GigE).Count;
         }
         public bool OpenCamera(string str_CamName)
         {

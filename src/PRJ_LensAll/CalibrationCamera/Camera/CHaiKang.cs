@@ -85,9 +85,9 @@ namespace CameraOperation
                                 return false;
                             }
                             //set trigger mode as off
-                            m_MyCamera.MV_CC_SetEnumValue_NET("AcquisitionMode", (uint)2);
+                            m_MyCamera.MV_CC_SetEnumValue_NET("AcquisitionMode", 2);
 
-                            m_MyCamera.MV_CC_SetEnumValue_NET("TriggerMode", (uint)0);
+                            m_MyCamera.MV_CC_SetEnumValue_NET("TriggerMode", 0);
                             bOpen = true;
                             return true;
                         }

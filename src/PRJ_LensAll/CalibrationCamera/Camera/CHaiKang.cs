@@ -32,7 +32,7 @@ namespace CameraOperation
 
             // ch:枚举子网内所有设备 | en:Enumerate all devices within subnet
             int nRet = MyCamera.MV_CC_EnumDevices_NET(MyCamera.MV_GIGE_DEVICE | MyCamera.MV_USB_DEVICE, ref m_stDeviceList);
-            if (0 != nRet)
+            if (MyCamera.MV_OK != nRet)
             {
                 return false;
             }

@@ -211,7 +211,7 @@ namespace CameraOperation
                             {
                                 HOperatorSet.GenEmptyObj(out m_Image);
                                 m_Image.Dispose();
-                                HOperatorSet.GenImage1(out m_Image, "byte", (int)grabResult.SizeX, (int)grabResult.SizeY, pBufferTmp.Pointer);
+                                HOperatorSet.GenImage1(out m_Image, "byte", grabResult.SizeX, grabResult.SizeY, pBufferTmp.Pointer);
 
                                 HTuple h, w;
 
@@ -305,7 +305,7 @@ namespace CameraOperation
                     HOperatorSet.GenEmptyObj(out m_Image);
                     m_Image.Dispose();
                     HOperatorSet.GenImageInterleaved(out m_Image, pBufferOut.Pointer, "rgb",
-                                               (int)grabResult.SizeX, (int)grabResult.SizeY, 0, "byte", 0, 0, 0, 0, 8, 0);
+                                               grabResult.SizeX, grabResult.SizeY, 0, "byte", 0, 0, 0, 0, 8, 0);
                     pBufferGrabed.Dispose();
                     pBufferOut.Dispose();
                     PylonC.NET.Pylon.ImageFormatConverterDestroy(hConvert);
@@ -343,7 +343,7 @@ namespace CameraOperation
                 {
                     HOperatorSet.GenEmptyObj(out m_Image);
                     m_Image.Dispose();
-                    HOperatorSet.GenImage1(out m_Image, "byte", (int)grabResult.SizeX, (int)grabResult.SizeY, pBufferTmp.Pointer);
+                    HOperatorSet.GenImage1(out m_Image, "byte", grabResult.SizeX, grabResult.SizeY, pBufferTmp.Pointer);
                     pBufferTmp.Dispose();
 
                     HOperatorSet.DispObj(m_Image, hwd_Window.HalconWindow);
@@ -376,7 +376,7 @@ namespace CameraOperation
 
                     if (PylonC.NET.Pylon.DeviceFeatureToString(hDev, "PixelFormat").Contains("Mono8"))
                     {
-                        HOperatorSet.GenImage1(out m_Image, "byte", (int)grabResult.SizeX, (int)grabResult.SizeY, pBufferGrabed.Pointer);
+                        HOperatorSet.GenImage1(out m_Image, "byte", grabResult.SizeX, grabResult.SizeY, pBufferGrabed.Pointer);
                     }
                     else
                     {
@@ -392,7 +392,7 @@ namespace CameraOperation
                         HOperatorSet.GenEmptyObj(out m_Image);
                         m_Image.Dispose();
                         HOperatorSet.GenImageInterleaved(out m_Image, pBufferOut.Pointer, "rgb",
-                                                   (int)grabResult.SizeX, (int)grabResult.SizeY, 0, "byte", 0, 0, 0, 0, 8, 0);
+                                                   grabResult.SizeX, grabResult.SizeY, 0, "byte", 0, 0, 0, 0, 8, 0);
                         pBufferOut.Dispose();
 
                         PylonC.NET.Pylon.ImageFormatConverterDestroy(hConvert);
@@ -427,7 +427,7 @@ namespace CameraOperation
                 {
                     HOperatorSet.GenEmptyObj(out m_Image);
                     m_Image.Dispose();
-                    HOperatorSet.GenImage1(out m_Image, "byte", (int)grabResult.SizeX, (int)grabResult.SizeY, pBufferTmp.Pointer);
+                    HOperatorSet.GenImage1(out m_Image, "byte", grabResult.SizeX, grabResult.SizeY, pBufferTmp.Pointer);
                     pBufferTmp.Dispose();
 
                     return m_Image != null ? m_Image.IsInitialized() : false;
@@ -464,14 +464,14 @@ namespace CameraOperation
                     if (b_Rotate)
                     {
                         hobj.Dispose();
-                        HOperatorSet.GenImage1(out hobj, "byte", (int)grabResult.SizeX, (int)grabResult.SizeY, pBufferTmp.Pointer);
+                        HOperatorSet.GenImage1(out hobj, "byte", grabResult.SizeX, grabResult.SizeY, pBufferTmp.Pointer);
                         ho_Image.Dispose();
                         HOperatorSet.RotateImage(hobj, out ho_Image, 180, "constant");
                     }
                     else
                     {
                         ho_Image.Dispose();
-                        HOperatorSet.GenImage1(out ho_Image, "byte", (int)grabResult.SizeX, (int)grabResult.SizeY, pBufferTmp.Pointer);
+                        HOperatorSet.GenImage1(out ho_Image, "byte", grabResult.SizeX, grabResult.SizeY, pBufferTmp.Pointer);
                     }
                     hobj.Dispose();
                     pBufferTmp.Dispose();
@@ -508,14 +508,14 @@ namespace CameraOperation
                     if (b_Rotate)
                     {
                         hobj.Dispose();
-                        HOperatorSet.GenImage1(out hobj, "byte", (int)grabResult.SizeX, (int)grabResult.SizeY, pBufferTmp.Pointer);
+                        HOperatorSet.GenImage1(out hobj, "byte", grabResult.SizeX, grabResult.SizeY, pBufferTmp.Pointer);
                         ho_Image.Dispose();
                         HOperatorSet.RotateImage(hobj, out ho_Image, 180, "constant");
                     }
                     else
                     {
                         ho_Image.Dispose();
-                        HOperatorSet.GenImage1(out ho_Image, "byte", (int)grabResult.SizeX, (int)grabResult.SizeY, pBufferTmp.Pointer);
+                        HOperatorSet.GenImage1(out ho_Image, "byte", grabResult.SizeX, grabResult.SizeY, pBufferTmp.Pointer);
                     }
                     hobj.Dispose();
                     pBufferTmp.Dispose();
@@ -551,7 +551,7 @@ namespace CameraOperation
 
                     m_Image.Dispose();
 
-                    HOperatorSet.GenImage1(out m_Image, "byte", (int)grabResult.SizeX, (int)grabResult.SizeY, pBufferTmp.Pointer);
+                    HOperatorSet.GenImage1(out m_Image, "byte", grabResult.SizeX, grabResult.SizeY, pBufferTmp.Pointer);
                     pBufferTmp.Dispose();
                     HTuple h, w;
                     HOperatorSet.GetImageSize(m_Image, out w, out h);
@@ -592,7 +592,7 @@ namespace CameraOperation
                     HOperatorSet.GenEmptyObj(out m_Image);
 
                     m_Image.Dispose();
-                    HOperatorSet.GenImage1(out m_Image, "byte", (int)grabResult.SizeX, (int)grabResult.SizeY, pBufferTmp.Pointer);
+                    HOperatorSet.GenImage1(out m_Image, "byte", grabResult.SizeX, grabResult.SizeY, pBufferTmp.Pointer);
                     pBufferTmp.Dispose();
                     if (b_SetPart)
                     {
